@@ -1,5 +1,13 @@
+using BitMiracle.LibTiff.Classic;
 using DTI.ImageMan.Twain;
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Xml;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -226,6 +234,209 @@ namespace EZScanner
             MessageBox.Show(winMsg);
         }
 
+    }
+
+    /// <summary>
+    /// The scanner as the program drives it. Its settings come from the XML settings file, one
+    /// element a setting named as its property, and it keeps the pages of the job until SaveAll.
+    /// </summary>
+    public class Scanner : ExtendedScanner
+    {
+        public delegate void PageScannedEventHandler(short PagesScanned);
+        public delegate void CompletedScanJobEvenHandler();
+
+        public event PageScannedEventHandler PageScanned2;
+        public event CompletedScanJobEvenHandler ScanJobComplete;
+
+        private string logFile;
+
+        public Scanner()
+        {
+            PageAcquired += new PageAcquiredEventHandler(AddPage);
+            JobComplete += delegate
+            {
+                Log("Feeder job complete");
+                ScanJobComplete?.Invoke();
+            };
+        }
+
+        public List<Image> Pages { get; } = new List<Image>();
+        public short PagesScanned { get; private set; }
+        public long NumberOfPages { get; set; }
+        public bool UseADF2 { get; set; }
+        public bool UseDuplex2 { get; set; }
+        public bool ShowForm { get; set; }
+        public bool ShowDevicesOnly { get; set; }
+        public bool UseLog { get; set; }
+        public string UploadUrl { get; set; }
+        public string RequestUrl { get; set; }
+
+        public string OutputFile
+        {
+            get
+            {
+                return Globals.OutputFile;
+            }
+            set
+            {
+                Globals.OutputFile = value;
+            }
+        }
+
+        public bool SetPropertiesFromXML(string sFileName)
+        {
+            Globals.FileName = sFileName;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.Load(sFileName);
+                Func<string, string> setting = name => doc.DocumentElement[name] == null ? "" : doc.DocumentElement[name].InnerText.Trim();
+                Func<string, bool> flag = name => setting(name).ToLower() == "true";
+                NumberOfPages = long.Parse(setting("NumberOfPages"));
+                UseADF2 = flag("UseADF2");
+                UseDuplex2 = flag("UseDuplex2");
+                ShowForm = flag("ShowForm");
+                ShowDevicesOnly = flag("ShowDevicesOnly");
+                UseLog = flag("UseLog");
+                OutputFile = setting("OutputFile");
+                Device = setting("Device");
+                UploadUrl = setting("UploadUrl");
+                RequestUrl = setting("RequestUrl");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                string sErr = "Settings file " + sFileName + " can not be read: " + ex.Message;
+                MyMessages.msgBox(sErr, "Error Scanning: " + sErr);
+                return false;
+            }
+        }
+
+        public void InitializeLogging(string sLogFile)
+        {
+            File.WriteAllText(sLogFile, "");
+            logFile = sLogFile;
+            Log("Settings read from " + Globals.FileName);
+        }
+
+        private void Log(string sMsg)
+        {
+            if (logFile != null)
+                File.AppendAllText(logFile, DateTime.Now + " " + sMsg + Environment.NewLine);
+        }
+
+        /// <summary>
+        /// Uses the device named in the settings, or with no name lets the user choose one.
+        /// </summary>
+        public void SetDriver()
+        {
+            string[] devices = Devices;
+            if (devices.Length == 0)
+                throw new Exception("No SANE scanning devices found!");
+            if (Device == "")
+            {
+                if (!SelectScanner())
+                    throw new Exception("Cancel Select Scanner");
+            }
+            else if (!devices.Contains(Device))
+                throw new Exception("Scanner " + Device + " not found");
+            Log("Device " + Device);
+        }
+
+        public void NegotiateCapability(Capabilities capability, bool bValue)
+        {
+            if (!SetCapability(capability, bValue))
+                throw new Exception(capability + " is not supported by " + Device);
+            Log(capability + " " + bValue);
+        }
+
+        public void ScanOne()
+        {
+            AddPage(Scan());
+        }
+
+        public void ScanAll2()
+        {
+            ScanBatch();
+        }
+
+        private void AddPage(Image page)
+        {
+            Pages.Add(page);
+            PagesScanned++;
+            Log("Page " + PagesScanned + " scanned");
+            PageScanned2?.Invoke(PagesScanned);
+        }
+
+        /// <summary>
+        /// Writes every page into OutputFile as one multi-page RGB TIFF.
+        /// </summary>
+        public void SaveAll()
+        {
+            using (Tiff tiff = Tiff.Open(OutputFile, "w"))
+            {
+                for (int i = 0; i < Pages.Count; i++)
+                {
+                    int w = Pages[i].Width, h = Pages[i].Height;
+                    Bitmap page = new Bitmap(w, h, PixelFormat.Format24bppRgb);
+                    using (Graphics g = Graphics.FromImage(page))
+                        g.DrawImage(Pages[i], 0, 0, w, h);
+                    tiff.SetField(TiffTag.IMAGEWIDTH, w);
+                    tiff.SetField(TiffTag.IMAGELENGTH, h);
+                    tiff.SetField(TiffTag.SAMPLESPERPIXEL, 3);
+                    tiff.SetField(TiffTag.BITSPERSAMPLE, 8);
+                    tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB);
+                    tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                    tiff.SetField(TiffTag.COMPRESSION, Compression.LZW);
+                    tiff.SetField(TiffTag.ROWSPERSTRIP, h);
+                    tiff.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
+                    tiff.SetField(TiffTag.PAGENUMBER, i, Pages.Count);
+                    BitmapData data = page.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                    byte[] row = new byte[w * 3];
+                    for (int y = 0; y < h; y++)
+                    {
+                        Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                        for (int x = 0; x < row.Length; x += 3)
+                        {
+                            byte b = row[x];
+                            row[x] = row[x + 2];
+                            row[x + 2] = b;
+                        }
+                        tiff.WriteScanline(row, y);
+                    }
+                    page.UnlockBits(data);
+                    tiff.WriteDirectory();
+                }
+            }
+            Log(Pages.Count + " pages saved to " + OutputFile);
+        }
+
+        /// <summary>
+        /// Posts OutputFile to the upload URL as a multipart form upload.
+        /// </summary>
+        public void HttpUploadTiff()
+        {
+            using (WebClient client = new WebClient())
+                client.UploadFile(UploadUrl, OutputFile);
+            Log(OutputFile + " uploaded to " + UploadUrl);
+        }
+
+        /// <summary>
+        /// Opens the request URL in the browser, or with -w requests it in the background.
+        /// </summary>
+        public void OpenRequestNew()
+        {
+            if (MyMessages.webBackground)
+            {
+                using (WebClient client = new WebClient())
+                    client.DownloadString(RequestUrl);
+            }
+            else if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", RequestUrl);  // Mono cannot shell-execute a URL
+            else
+                Process.Start(RequestUrl);
+            Log("Request opened: " + RequestUrl);
+        }
     }
 
     
