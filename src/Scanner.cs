@@ -405,6 +405,7 @@ namespace EZScanner
                         tiff.WriteScanline(row, y);
                     }
                     page.UnlockBits(data);
+                    page.Dispose();
                     tiff.WriteDirectory();
                 }
             }
