@@ -80,9 +80,7 @@ namespace EZScanner
                     FreeConsole();
 
                 sFileName = sFileName.Trim();
-                bool b = scanner.SetPropertiesFromXML(sFileName);
-
-                if (!b)
+                if (!scanner.SetPropertiesFromXML(sFileName))
                     return;
 
                 string strLogFile = "";
@@ -191,9 +189,7 @@ namespace EZScanner
 
         private static void showVersionOnly()
         {
-            Version ver = Assembly.GetExecutingAssembly().GetName().Version;
-            string sVer = ver.ToString();
-            string sMsg = "Current PelteVik version: " + sVer;
+            string sMsg = "Current PelteVik version: " + Assembly.GetExecutingAssembly().GetName().Version;
             if (MyMessages.consoleApp)
             {
                 Console.WriteLine(sMsg);
@@ -213,10 +209,9 @@ namespace EZScanner
 
         private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
         {
-            Exception ex = e.Exception;
             // An exception with the message "Exiting" ends the application without an error
             // message.
-            if (ex.Message != "Exiting")
+            if (e.Exception.Message != "Exiting")
             {
                 string sErr = "Unhandled Error!";
                 MyMessages.msgBox(sErr, "Error Scanning: " + sErr);
@@ -266,8 +261,7 @@ namespace EZScanner
         {
             try
             {
-                string sFile = Path.GetDirectoryName(sPathName);
-                return sFile;
+                return Path.GetDirectoryName(sPathName);
             }
             catch (Exception ex)
             {
